@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KNmPDANEBD;
 using KNmPDANEWCF;
@@ -54,6 +56,12 @@ namespace KNmPDANEBD.Tests
             return pda;
         }
 
+        // El canal vence antes de que llegue la respuesta, como cuando el servidor tarda en contestar.
+        private void Vencer(KNmPDANE pda)
+        {
+            ((IContextChannel)typeof(KNmPDANE).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pda)).OperationTimeout = TimeSpan.Zero;
+        }
+
         private void Reiniciar()
         {
             servidor.Stop();
@@ -103,6 +111,10 @@ namespace KNmPDANEBD.Tests
             int registros;
             Assert.Equal(new object[] { "Bogotá", "Cali" }, pda.AS_GetRecords("Sedes", -1, out registros, 0, "", ref ninguno, ref owner));
             Assert.Equal(new object[] { "Valle" }, pda.AS_GetParams("Sedes", ref owner));
+
+            // Una escritura que vence no se reenvía: el servidor pudo haberla aplicado ya.
+            Vencer(pda);
+            Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => pda.AS_ApplyUpdates("Sedes", new object[] { "Pasto" }, 0, out errores, ref owner)).Message);
         }
 
         [Fact]
@@ -153,6 +165,8 @@ namespace KNmPDANEBD.Tests
             Assert.Equal(new object[] { "Bancolombia" }, salida);
             Assert.Equal(1, pda.EjecutarSQL(new object[] { "DELETE FROM Bancos" }, out salida, out error));
             Assert.Equal("Sentencia no soportada: DELETE FROM Bancos", error);
+            Vencer(pda);
+            Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => pda.EjecutarSQL(new object[] { "SELECT * FROM Bancos" }, out salida, out error)).Message);
         }
 
         [Fact]

@@ -64,15 +64,9 @@ namespace KNmPDANEBD
                 }
                 return l_objResult;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-                l_objResult = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (l_objResult == null)
-                {
-                    return DBNull.Value;
-                }
-                return l_objResult;
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -524,14 +518,9 @@ namespace KNmPDANEBD
                 pDataOUT = o_data_out;
                 return l_nRetorno;
             }
-            catch (TimeoutException)
+            catch (TimeoutException e)
             {
-                InicializaServer();
-                object[] arrData = (object[])pDataIN;
-                object[] o_data_out;
-                int l_nRetorno = com.EjecutarSQL(arrData, out o_data_out, out pStError);
-                pDataOUT = o_data_out;
-                return l_nRetorno;
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {
