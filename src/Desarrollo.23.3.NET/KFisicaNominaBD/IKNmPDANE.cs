@@ -7,7 +7,7 @@ namespace KNmPDANEBD
 	[Guid("7CF9D1E1-AB7F-41E7-A28C-1EA6D4851C6B")]
 	public interface IKNmPDANE
 	{
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 		int ProgramLogin( object p_data_in, out object p_data_out, out string p_txtError );
 
 

@@ -17,8 +17,8 @@ namespace KNmPDANEBD
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_StServidor = null;
+        private string g_StPuerto = null;
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KNmPDANE()
@@ -27,7 +27,7 @@ namespace KNmPDANEBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_StServidor, g_StPuerto);
             int l_nProgramLogin = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (l_nProgramLogin == 1)
             {
@@ -267,11 +267,11 @@ namespace KNmPDANEBD
 			}
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IPdaService>(valueA, valueB).Channel;
+            g_StServidor = pStServidor;
+            g_StPuerto = pStPuerto;
+            com = new ServiceWrapper<IPdaService>(pStServidor, pStPuerto).Channel;
         }
 
         #endregion
