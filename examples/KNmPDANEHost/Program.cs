@@ -1,4 +1,4 @@
-// Does the Delphi host's part: creates KNmPDANE, connects and logs in, then calls each job once.
+// Does the Delphi host's part: creates KNmPDANE, connects and logs in, then calls each of its operations once.
 // Arguments: host port user password.
 using System;
 using System.Threading;
